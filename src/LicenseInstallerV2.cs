@@ -9,7 +9,7 @@ namespace LinuxInstallerV2;
 // (username, password, domain).
 internal static class License
 {
-    private const string Url = "https://api.licensing.example/Api/Authentication/CheckLicense";
+    private static readonly string Url = Environment.GetEnvironmentVariable("INSTALLER_LICENSE_URL") ?? "https://api.licensing.example/Api/Authentication/CheckLicense";
 
     private const string InstallerPassword = "YOUR_INSTALLER_PASSWORD";
 

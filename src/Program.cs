@@ -17,16 +17,16 @@ internal static class Program
     private const int ExitDownloadFailed = 6;
     private const int ExitInstallFailed = 7;
 
-    private const string InstallRoot = "/opt/JalvaTor_Integration";
-    private const string NginxSiteFile = "/etc/nginx/sites-enabled/3cxpbx";
-    private const string SystemdRoot = "/etc/systemd/system";
-    private const string PhoneSystemIni = "/var/lib/3cxpbx/Bin/3CXPhoneSystem.ini";
-    private const string CoreUnit = "JalvaTor";
-    private const string UpdaterUnit = "JalvaTorUpdater";
-    private const int IntegrationPort = 2006;
+    internal const string InstallRoot = "/opt/JalvaTor_Integration";
+    internal const string NginxSiteFile = "/etc/nginx/sites-enabled/3cxpbx";
+    internal const string SystemdRoot = "/etc/systemd/system";
+    internal const string PhoneSystemIni = "/var/lib/3cxpbx/Bin/3CXPhoneSystem.ini";
+    internal const string CoreUnit = "JalvaTor";
+    internal const string UpdaterUnit = "JalvaTorUpdater";
+    internal const int IntegrationPort = 2006;
 
-    private const string InstallerUrl = "https://downloads.example/api/Download/v5/InstallerForLinux";
-    private const string UpdateUrl = "https://downloads.example/api/Download/v5/UpdateLinux";
+    internal const string InstallerUrl = "https://downloads.example/api/Download/v5/InstallerForLinux";
+    internal const string UpdateUrl = "https://downloads.example/api/Download/v5/UpdateLinux";
 
     internal static readonly HttpClient Http = new()
     {
@@ -200,7 +200,7 @@ internal static class Program
         return domainPort;
     }
 
-    private static void DeleteOldVersion()
+    internal static void DeleteOldVersion()
     {
         if (Directory.Exists(InstallRoot))
         {
@@ -217,7 +217,7 @@ internal static class Program
     ///     Streams the package straight to disk and reports progress as it goes
     ///     instead of holding it in memory.
     /// </summary>
-    private static async Task DownloadAndExtractAsync(string url, string label)
+    internal static async Task DownloadAndExtractAsync(string url, string label)
     {
         Directory.CreateDirectory(InstallRoot);
         var tempZip = Path.Combine(Path.GetDirectoryName(InstallRoot) ?? Path.GetTempPath(),
@@ -288,7 +288,7 @@ internal static class Program
         return bytes / (1024 * 1024);
     }
 
-    private static void ExtractZip(string zipPath, string destination)
+    internal static void ExtractZip(string zipPath, string destination)
     {
         var destinationFullPath = Path.GetFullPath(destination);
         using var archive = ZipFile.OpenRead(zipPath);
@@ -346,7 +346,7 @@ internal static class Program
         }
     }
 
-    private static void EnsureExecutable(string path)
+    internal static void EnsureExecutable(string path)
     {
         const UnixFileMode executable = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
                                         | UnixFileMode.GroupRead | UnixFileMode.GroupExecute
@@ -366,7 +366,7 @@ internal static class Program
         File.SetUnixFileMode(path, executable);
     }
 
-    private static async Task WriteLicenseKeyInConfigAsync()
+    internal static async Task WriteLicenseKeyInConfigAsync()
     {
         var lines = new[]
         {
@@ -387,7 +387,7 @@ internal static class Program
         await File.WriteAllLinesAsync(Path.Combine(InstallRoot, "SYLALIX_Integration_Config.ini"), lines);
     }
 
-    private static async Task InstallFilesAsync()
+    internal static async Task InstallFilesAsync()
     {
         await InstallNginxIncludeAsync();
 
@@ -396,7 +396,7 @@ internal static class Program
         CopyPhoneSystemIni();
     }
 
-    private static async Task InstallNginxIncludeAsync()
+    internal static async Task InstallNginxIncludeAsync()
     {
         if (!File.Exists(NginxSiteFile))
         {
@@ -578,7 +578,7 @@ internal static class Program
         return DateTime.UtcNow.ToString("yyyyMMddHHmmss");
     }
 
-    private static async Task StopServicesAsync()
+    internal static async Task StopServicesAsync()
     {
         foreach (var unit in new[] { CoreUnit, UpdaterUnit })
         {
@@ -664,7 +664,7 @@ internal static class Program
         return found;
     }
 
-    private static async Task StartServicesAsync()
+    internal static async Task StartServicesAsync()
     {
         await Console.Out.WriteLineAsync("Registering services");
         await SystemctlAsync("daemon-reload");
