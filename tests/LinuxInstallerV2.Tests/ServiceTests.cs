@@ -116,11 +116,11 @@ public sealed class ServiceTests
     public async Task Start_StepsInMainsOrderEndWithTheCoreBehindNginx()
     {
         HostFixture.ResetSite();
-        HostFixture.Run("systemctl", "enable", "--now", Program.UpdaterUnit);
         await HostFixture.Capture(Program.StopServicesAsync);
         await HostFixture.Unpack();
         await HostFixture.Capture(Program.WriteLicenseKeyInConfigAsync);
         await HostFixture.Capture(Program.InstallFilesAsync);
+        Assert.Equal(0, HostFixture.Run("systemctl", "enable", "--now", Program.UpdaterUnit).Code);
         var core = Path.Combine(Program.InstallRoot, "3CX_JalvaTor_Integration_Core");
         File.SetUnixFileMode(core, (UnixFileMode)0b110_100_100);
         Program.EnsureExecutable(core);
