@@ -675,7 +675,7 @@ internal static class Program
                 $"Failed to enable and start {CoreUnit}. Run 'systemctl status {CoreUnit}' for details.");
         }
 
-        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         if (!await WaitForPortAsync(open: true, TimeSpan.FromSeconds(120)))
         {
             throw new InstallerException(ExitInstallFailed,
@@ -775,9 +775,6 @@ internal static class Program
 
         await process.WaitForExitAsync();
 
-        var exitCode = process.ExitCode;
-        var stdout = await stdoutTask;
-        var stderr = await stderrTask;
-        return (exitCode, stdout, stderr);
+        return (process.ExitCode, await stdoutTask, await stderrTask);
     }
 }
