@@ -506,7 +506,7 @@ internal static class Program
 
     private static void InstallJalvatorConf(string confDir)
     {
-        var packaged = Path.Combine(InstallRoot, "jalvator.conf");
+        var packaged = Path.Combine(InstallRoot, NginxPaths.JalvatorConfName);
         if (!File.Exists(packaged))
         {
             throw new InstallerException(ExitInstallFailed,
@@ -518,7 +518,7 @@ internal static class Program
         var target = NginxPaths.ConfPath(confDir);
         if (File.Exists(target))
         {
-            File.Copy(target, Path.Combine(InstallRoot, "jalvator.conf." + Timestamp() + ".bak"), true);
+            File.Copy(target, Path.Combine(InstallRoot, NginxPaths.JalvatorConfName + "." + Timestamp() + ".bak"), true);
         }
 
         File.Move(packaged, target, true);
