@@ -15,7 +15,7 @@ internal static class NginxPaths
     public const string JalvatorConfName = "jalvator.conf";
 
     /// <summary>
-    /// Where the 3CX site conf pulls in its SNIPPETS, taken from the snippets
+    /// Where the 3CX site conf pulls in its snippets, taken from the snippets
     /// include line (e.g. include "/var/lib/3cxpbx/Bin/nginx/conf/snippets/*.conf";).
     /// Falls back to the first existing candidate, else the first candidate.
     /// </summary>
